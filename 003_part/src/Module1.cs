@@ -17,10 +17,12 @@ internal unsafe partial class Module1
       /// The size argument must match the byte size of the object being released, as
       /// DeletePgsEncoder and DeleteS2PEncoder do.
       /// </summary>
+      [DllImport("libc", EntryPoint = "free")]
       [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
       [SuppressUnmanagedCodeSecurity]
       internal static extern void delete(void* p0, uint p1);
 
+      [DllImport("spp2pgs")]
       [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
       [SuppressUnmanagedCodeSecurity]
       internal static extern void DestroyPgsEncoder(spp2pgs.PgsEncoder* p0);
