@@ -48,14 +48,15 @@ namespace Pes2Pgs
                     {
                         String tPgsName = tPesName.Substring(0, tPesName.Length - 4)
                             +".pgs";
-                        // Any failure on one pair is swallowed so the remaining arguments still
+                        // Any failure on one pair is reported, and the remaining arguments still
                         // get processed.
                         try
                         {
                             Mux(tPesName, tMuiName, tPgsName);
                         }
-                        catch
+                        catch (Exception e)
                         {
+                            Console.Error.WriteLine(tPesName + ": " + e.Message);
                         }
                     }
                 }
@@ -70,7 +71,8 @@ namespace Pes2Pgs
                 {
                     using (FileStream muis = new FileStream(tMuiName, FileMode.Open))
                     {
-                        Byte[] buffer = new byte[65536];
+                        // Room for the 10-byte header and the largest packet, 3 + 65535 bytes.
+                        Byte[] buffer = new byte[10 + 3 + 65535];
                         muis.Read(buffer, 0, 4);
                         // The fourth header byte must be 3, or the pair is rejected.
                         if (buffer[3] != 3)
@@ -81,7 +83,10 @@ namespace Pes2Pgs
                         while (true)
                         {
                             // Each index record is 14 bytes; a first byte of 0xFF ends the list.
-                            muis.Read(buffer, 0, 14);
+                            if (muis.Read(buffer, 0, 14) != 14)
+                            {
+                                throw new EndOfStreamException();
+                            }
                             if (buffer[0] == 0xFF)
                             {
                                 break;
@@ -108,7 +113,10 @@ namespace Pes2Pgs
                             WriteBE(buffer, 16, 32, (ulong)dts);
                             WriteBE(buffer, 48, 32, (ulong)pts);
                             // The payload goes right after the 10-byte header.
-                            stream_pes.Read(buffer, 10, pkt_len);
+                            if (stream_pes.Read(buffer, 10, pkt_len) != pkt_len)
+                            {
+                                throw new EndOfStreamException();
+                            }
                             file_writer.Write(buffer, 0, pkt_len + 10);
                         }
                     }

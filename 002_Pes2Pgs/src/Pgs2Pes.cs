@@ -60,13 +60,14 @@ namespace Pes2Pgs
                     tBdnName = tPgsName.Substring(0, tPgsName.Length - 4) + ".pes";
                     tMuiName = tBdnName + ".mui";
 
-                    // Errors are swallowed per file, so later arguments are still processed.
+                    // Errors are reported per file, and later arguments are still processed.
                     try
                     {
                         DeMux(tPgsName, tBdnName, tMuiName);
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        Console.Error.WriteLine(tPgsName + ": " + e.Message);
                     }
                 }
             }
@@ -78,7 +79,8 @@ namespace Pes2Pgs
             using (var tPesStream = new FileStream(tPesName, FileMode.Create))
             using (var tMuiStream = new FileStream(tMuiName, FileMode.Create))
             {
-                var tBuffer = new byte[0x10000];
+                // Room for the 3-byte PES header and the largest 16-bit segment size.
+                var tBuffer = new byte[3 + 0xFFFF];
 
                 // write mui
                 WriteBE(tBuffer, 0, 32, 3);
