@@ -93,25 +93,25 @@ namespace Pes2Pgs
                             }
                             // Bits 8 to 39, that is bytes 1 to 4, hold the payload length.
                             int pkt_len = (int)ReadBE(buffer, 8, 32);
-                            Int64 dts = (Int64)ReadBE(buffer, 73, 33);
-                            // On the first record dts is never negative, so the offset becomes
+                            Int64 pts = (Int64)ReadBE(buffer, 73, 33);
+                            // On the first record pts is never negative, so the offset becomes
                             // 54000000; later records keep it.
-                            vFirstPacket = vFirstPacket == -1 ? dts >= vFirstPacket ? 54000000 : 0 : vFirstPacket;
-                            dts -= vFirstPacket;
-                            Int64 pts = 0;
-                            // Records of type 0x14 or 0x80 carry no pts and get zero.
+                            vFirstPacket = vFirstPacket == -1 ? pts >= vFirstPacket ? 54000000 : 0 : vFirstPacket;
+                            pts -= vFirstPacket;
+                            Int64 dts = 0;
+                            // Records of type 0x14 or 0x80 carry no dts and get zero.
                             if (buffer[0] != 0x14 && buffer[0] != 0x80)
                             {
-                                pts = (Int64)ReadBE(buffer, 40, 33);
-                                pts -= vFirstPacket;
+                                dts = (Int64)ReadBE(buffer, 40, 33);
+                                dts -= vFirstPacket;
                             }
                             // The header is rewritten in place, so every field above must be read
                             // before these writes overwrite bytes 0 to 9.
                             buffer[0] = (byte)'P';
                             buffer[1] = (byte)'G';
                             // Only the low 32 bits of each 33-bit timestamp are stored.
-                            WriteBE(buffer, 16, 32, (ulong)dts);
-                            WriteBE(buffer, 48, 32, (ulong)pts);
+                            WriteBE(buffer, 16, 32, (ulong)pts);
+                            WriteBE(buffer, 48, 32, (ulong)dts);
                             // The payload goes right after the 10-byte header.
                             if (stream_pes.Read(buffer, 10, pkt_len) != pkt_len)
                             {
