@@ -53,17 +53,17 @@ namespace Pes2Pgs
                 if (item.EndsWith(".sup", StringComparison.InvariantCultureIgnoreCase) ||
                     item.EndsWith(".pgs", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    string tBdnName, tMuiName;
+                    string tPesName, tMuiName;
                     var tPgsName = item;
                     // Example: "a.sup" gives "a.pes" and "a.pes.mui". Existing outputs are
                     // overwritten.
-                    tBdnName = tPgsName.Substring(0, tPgsName.Length - 4) + ".pes";
-                    tMuiName = tBdnName + ".mui";
+                    tPesName = tPgsName.Substring(0, tPgsName.Length - 4) + ".pes";
+                    tMuiName = tPesName + ".mui";
 
                     // Errors are reported per file, and later arguments are still processed.
                     try
                     {
-                        DeMux(tPgsName, tBdnName, tMuiName);
+                        DeMux(tPgsName, tPesName, tMuiName);
                     }
                     catch (Exception e)
                     {
