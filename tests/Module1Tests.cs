@@ -18,7 +18,7 @@ namespace Tests
             var stream = new MemoryStream();
             var block = default(spp2pgs.ClrStreamEx);
             var t = &block;
-            Module1.AllocStream((ao*)((byte*)t + 4), stream);
+            Module1.AllocStream((StreamHandle*)((byte*)t + 4), stream);
 
             foreach (byte b in new byte[] { 1, 2, 3, 4 })
             {
@@ -36,7 +36,7 @@ namespace Tests
             Assert.Equal(new long[] { 0, 2 }, new[] { stream.Position, stream.Length });
             Module1.StreamClose(t);
             Assert.False(stream.CanRead);
-            Module1.FreeStream((ao*)((byte*)t + 4));
+            Module1.FreeStream((StreamHandle*)((byte*)t + 4));
         }
 
         [Fact]
@@ -46,9 +46,9 @@ namespace Tests
             var advisor = default(spp2pgs.ClrAdvisor);
             var reporter = default(spp2pgs.ClrReporter);
             var settings = default(spp2pgs.ClrSettings);
-            Module1.AllocAdvisor((an*)((byte*)&advisor + 4), fake);
-            Module1.AllocReporter((am*)((byte*)&reporter + 4), fake);
-            Module1.AllocSettings((al*)((byte*)&settings + 4), fake);
+            Module1.AllocAdvisor((AdvisorHandle*)((byte*)&advisor + 4), fake);
+            Module1.AllocReporter((ReporterHandle*)((byte*)&reporter + 4), fake);
+            Module1.AllocSettings((SettingsHandle*)((byte*)&settings + 4), fake);
 
             Assert.Equal(8, Module1.AdvisorIsBlank(&advisor, 4));
             Assert.Equal(25, Module1.AdvisorIsIdentical(&advisor, 2, 5));
@@ -69,16 +69,16 @@ namespace Tests
             Assert.Equal(4096, Module1.SettingsGetMaxImageBlockSize(&settings));
             Assert.False(Module1.SettingsIsForcingEpochZeroStart(&settings));
             Assert.True(Module1.SettingsIsForcingTmtCompat(&settings));
-            Module1.FreeAdvisor((an*)((byte*)&advisor + 4));
-            Module1.FreeReporter((am*)((byte*)&reporter + 4));
-            Module1.FreeSettings((al*)((byte*)&settings + 4));
+            Module1.FreeAdvisor((AdvisorHandle*)((byte*)&advisor + 4));
+            Module1.FreeReporter((ReporterHandle*)((byte*)&reporter + 4));
+            Module1.FreeSettings((SettingsHandle*)((byte*)&settings + 4));
         }
 
         [Fact]
         public void LoggerHandleGivesBackTheLogger()
         {
             var fake = new Fake();
-            var slot = default(ak);
+            var slot = default(LoggerHandle);
             Module1.AllocLogger(&slot, fake);
             Assert.Same(fake, Module1.GetLogger(&slot));
             Module1.FreeLogger(&slot);
@@ -109,23 +109,23 @@ namespace Tests
         {
             var fake = new Fake();
             int* slots = stackalloc int[5];
-            Module1.AllocLogger((ak*)slots, fake);
-            Module1.AllocSettings((al*)(slots + 1), fake);
-            Module1.AllocReporter((am*)(slots + 2), fake);
-            Module1.AllocAdvisor((an*)(slots + 3), fake);
-            Module1.AllocStream((ao*)(slots + 4), new MemoryStream());
-            Module1.FreeLogger((ak*)slots);
-            Module1.FreeSettings((al*)(slots + 1));
-            Module1.FreeReporter((am*)(slots + 2));
-            Module1.FreeAdvisor((an*)(slots + 3));
-            Module1.FreeStream((ao*)(slots + 4));
+            Module1.AllocLogger((LoggerHandle*)slots, fake);
+            Module1.AllocSettings((SettingsHandle*)(slots + 1), fake);
+            Module1.AllocReporter((ReporterHandle*)(slots + 2), fake);
+            Module1.AllocAdvisor((AdvisorHandle*)(slots + 3), fake);
+            Module1.AllocStream((StreamHandle*)(slots + 4), new MemoryStream());
+            Module1.FreeLogger((LoggerHandle*)slots);
+            Module1.FreeSettings((SettingsHandle*)(slots + 1));
+            Module1.FreeReporter((ReporterHandle*)(slots + 2));
+            Module1.FreeAdvisor((AdvisorHandle*)(slots + 3));
+            Module1.FreeStream((StreamHandle*)(slots + 4));
 
             Assert.Equal(new int[5], new[] { slots[0], slots[1], slots[2], slots[3], slots[4] });
-            Assert.Throws<InvalidOperationException>(() => Module1.GetLogger((ak*)slots));
-            Assert.Throws<InvalidOperationException>(() => Module1.GetSettings((al*)(slots + 1)));
-            Assert.Throws<InvalidOperationException>(() => Module1.GetReporter((am*)(slots + 2)));
-            Assert.Throws<InvalidOperationException>(() => Module1.GetAdvisor((an*)(slots + 3)));
-            Assert.Throws<InvalidOperationException>(() => Module1.GetStream((ao*)(slots + 4)));
+            Assert.Throws<InvalidOperationException>(() => Module1.GetLogger((LoggerHandle*)slots));
+            Assert.Throws<InvalidOperationException>(() => Module1.GetSettings((SettingsHandle*)(slots + 1)));
+            Assert.Throws<InvalidOperationException>(() => Module1.GetReporter((ReporterHandle*)(slots + 2)));
+            Assert.Throws<InvalidOperationException>(() => Module1.GetAdvisor((AdvisorHandle*)(slots + 3)));
+            Assert.Throws<InvalidOperationException>(() => Module1.GetStream((StreamHandle*)(slots + 4)));
         }
 
         [Fact]
@@ -133,18 +133,18 @@ namespace Tests
         {
             int slot = 0;
             int* t = &slot;
-            Module1.AllocStream((ao*)t, new MemoryStream());
-            Assert.Throws<InvalidCastException>(() => Module1.GetAdvisor((an*)t));
-            Module1.FreeStream((ao*)t);
+            Module1.AllocStream((StreamHandle*)t, new MemoryStream());
+            Assert.Throws<InvalidCastException>(() => Module1.GetAdvisor((AdvisorHandle*)t));
+            Module1.FreeStream((StreamHandle*)t);
         }
 
         [Fact]
         public void FrameFormatAboveByteWrapsOnItsWayToNativeCode()
         {
             var advisor = default(spp2pgs.ClrAdvisor);
-            Module1.AllocAdvisor((an*)((byte*)&advisor + 4), new Fake { FrameFormat = 0x1FF });
+            Module1.AllocAdvisor((AdvisorHandle*)((byte*)&advisor + 4), new Fake { FrameFormat = 0x1FF });
             Assert.Equal((spp2pgs.BdViFormat)0xFF, Module1.AdvisorGetFrameFormat(&advisor));
-            Module1.FreeAdvisor((an*)((byte*)&advisor + 4));
+            Module1.FreeAdvisor((AdvisorHandle*)((byte*)&advisor + 4));
         }
 
         private class Fake : IFrameStreamAdvisor, IProgressReporter, IS2PSettings, IS2PLogger

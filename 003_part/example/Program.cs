@@ -22,12 +22,12 @@ namespace Example
             var reporter = Block<spp2pgs.ClrReporter>();
             var settings = Block<spp2pgs.ClrSettings>();
             var advisor = Block<spp2pgs.ClrAdvisor>();
-            var logger = default(ak);
-            Module1.AllocStream((ao*)((byte*)source + 4), new FileStream(args[0], FileMode.Open, FileAccess.Read));
-            Module1.AllocStream((ao*)((byte*)target + 4), new FileStream(args[1], FileMode.Create));
-            Module1.AllocReporter((am*)((byte*)reporter + 4), new Reporter());
-            Module1.AllocSettings((al*)((byte*)settings + 4), new Settings());
-            Module1.AllocAdvisor((an*)((byte*)advisor + 4), new Advisor());
+            var logger = default(LoggerHandle);
+            Module1.AllocStream((StreamHandle*)((byte*)source + 4), new FileStream(args[0], FileMode.Open, FileAccess.Read));
+            Module1.AllocStream((StreamHandle*)((byte*)target + 4), new FileStream(args[1], FileMode.Create));
+            Module1.AllocReporter((ReporterHandle*)((byte*)reporter + 4), new Reporter());
+            Module1.AllocSettings((SettingsHandle*)((byte*)settings + 4), new Settings());
+            Module1.AllocAdvisor((AdvisorHandle*)((byte*)advisor + 4), new Advisor());
             Module1.AllocLogger(&logger, new Logger());
 
             Console.WriteLine("input: can read {0}, can seek {1}, can time out {2}", Module1.StreamCanRead(source),
@@ -65,11 +65,11 @@ namespace Example
                 (byte)Module1.AdvisorGetFrameRate(advisor));
             Console.WriteLine("logger: {0}", Module1.GetLogger(&logger));
 
-            Module1.FreeStream((ao*)((byte*)source + 4));
-            Module1.FreeStream((ao*)((byte*)target + 4));
-            Module1.FreeReporter((am*)((byte*)reporter + 4));
-            Module1.FreeSettings((al*)((byte*)settings + 4));
-            Module1.FreeAdvisor((an*)((byte*)advisor + 4));
+            Module1.FreeStream((StreamHandle*)((byte*)source + 4));
+            Module1.FreeStream((StreamHandle*)((byte*)target + 4));
+            Module1.FreeReporter((ReporterHandle*)((byte*)reporter + 4));
+            Module1.FreeSettings((SettingsHandle*)((byte*)settings + 4));
+            Module1.FreeAdvisor((AdvisorHandle*)((byte*)advisor + 4));
             Module1.FreeLogger(&logger);
             Marshal.FreeHGlobal((IntPtr)source);
             Marshal.FreeHGlobal((IntPtr)target);

@@ -16,17 +16,17 @@ internal unsafe partial class Module1
       /// read.
       /// </summary>
       [SecurityCritical]
-      internal static void AllocLogger(ak* t, Spp2PgsNet.IS2PLogger value) => *((int*)t) = (int)(IntPtr)GCHandle.Alloc(value);
+      internal static void AllocLogger(LoggerHandle* t, Spp2PgsNet.IS2PLogger value) => *((int*)t) = (int)(IntPtr)GCHandle.Alloc(value);
 
       [SecurityCritical]
-      internal static void AllocSettings(al* t, Spp2PgsNet.IS2PSettings value) => *((int*)t) = (int)(IntPtr)GCHandle.Alloc(value);
+      internal static void AllocSettings(SettingsHandle* t, Spp2PgsNet.IS2PSettings value) => *((int*)t) = (int)(IntPtr)GCHandle.Alloc(value);
 
       [SecurityCritical]
-      internal static void AllocReporter(am* t, Spp2PgsNet.IProgressReporter value) => *((int*)t) = (int)(IntPtr)GCHandle.Alloc(value);
+      internal static void AllocReporter(ReporterHandle* t, Spp2PgsNet.IProgressReporter value) => *((int*)t) = (int)(IntPtr)GCHandle.Alloc(value);
 
       [SecurityCritical]
-      internal static void AllocAdvisor(an* t, Spp2PgsNet.IFrameStreamAdvisor value) => *((int*)t) = (int)(IntPtr)GCHandle.Alloc(value);
+      internal static void AllocAdvisor(AdvisorHandle* t, Spp2PgsNet.IFrameStreamAdvisor value) => *((int*)t) = (int)(IntPtr)GCHandle.Alloc(value);
 
       [SecurityCritical]
-      internal static void AllocStream(ao* t, Stream value) => *((int*)t) = (int)(IntPtr)GCHandle.Alloc(value);
+      internal static void AllocStream(StreamHandle* t, Stream value) => *((int*)t) = (int)(IntPtr)GCHandle.Alloc(value);
 }

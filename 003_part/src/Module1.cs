@@ -33,83 +33,83 @@ internal unsafe partial class Module1
       /// is marshalled as a one-byte bool rather than a 4-byte one.
       /// </summary>
       [return: MarshalAs(UnmanagedType.U1)]
-      internal static bool StreamCanRead(spp2pgs.ClrStreamEx* t) => GetStream((ao*)((byte*)t + 4)).CanRead;
+      internal static bool StreamCanRead(spp2pgs.ClrStreamEx* t) => GetStream((StreamHandle*)((byte*)t + 4)).CanRead;
 
       [return: MarshalAs(UnmanagedType.U1)]
-      internal static bool StreamCanWrite(spp2pgs.ClrStreamEx* t) => GetStream((ao*)((byte*)t + 4)).CanWrite;
+      internal static bool StreamCanWrite(spp2pgs.ClrStreamEx* t) => GetStream((StreamHandle*)((byte*)t + 4)).CanWrite;
 
       [return: MarshalAs(UnmanagedType.U1)]
-      internal static bool StreamCanSeek(spp2pgs.ClrStreamEx* t) => GetStream((ao*)((byte*)t + 4)).CanSeek;
+      internal static bool StreamCanSeek(spp2pgs.ClrStreamEx* t) => GetStream((StreamHandle*)((byte*)t + 4)).CanSeek;
 
       [return: MarshalAs(UnmanagedType.U1)]
-      internal static bool StreamCanTimeout(spp2pgs.ClrStreamEx* t) => GetStream((ao*)((byte*)t + 4)).CanTimeout;
+      internal static bool StreamCanTimeout(spp2pgs.ClrStreamEx* t) => GetStream((StreamHandle*)((byte*)t + 4)).CanTimeout;
 
-      internal static long StreamGetLength(spp2pgs.ClrStreamEx* t) => GetStream((ao*)((byte*)t + 4)).Length;
+      internal static long StreamGetLength(spp2pgs.ClrStreamEx* t) => GetStream((StreamHandle*)((byte*)t + 4)).Length;
 
-      internal static void StreamSetLength(spp2pgs.ClrStreamEx* t, long length) => GetStream((ao*)((byte*)t + 4)).SetLength(length);
+      internal static void StreamSetLength(spp2pgs.ClrStreamEx* t, long length) => GetStream((StreamHandle*)((byte*)t + 4)).SetLength(length);
 
-      internal static long StreamGetPosition(spp2pgs.ClrStreamEx* t) => GetStream((ao*)((byte*)t + 4)).Position;
+      internal static long StreamGetPosition(spp2pgs.ClrStreamEx* t) => GetStream((StreamHandle*)((byte*)t + 4)).Position;
 
-      internal static void StreamSetPosition(spp2pgs.ClrStreamEx* t, long position) => GetStream((ao*)((byte*)t + 4)).Position = position;
+      internal static void StreamSetPosition(spp2pgs.ClrStreamEx* t, long position) => GetStream((StreamHandle*)((byte*)t + 4)).Position = position;
 
-      internal static int StreamGetReadTimeout(spp2pgs.ClrStreamEx* t) => GetStream((ao*)((byte*)t + 4)).ReadTimeout;
+      internal static int StreamGetReadTimeout(spp2pgs.ClrStreamEx* t) => GetStream((StreamHandle*)((byte*)t + 4)).ReadTimeout;
 
-      internal static void StreamSetReadTimeout(spp2pgs.ClrStreamEx* t, int timeoutMiliseconds) => GetStream((ao*)((byte*)t + 4)).ReadTimeout = timeoutMiliseconds;
+      internal static void StreamSetReadTimeout(spp2pgs.ClrStreamEx* t, int timeoutMiliseconds) => GetStream((StreamHandle*)((byte*)t + 4)).ReadTimeout = timeoutMiliseconds;
 
-      internal static int StreamGetWriteTimeout(spp2pgs.ClrStreamEx* t) => GetStream((ao*)((byte*)t + 4)).WriteTimeout;
+      internal static int StreamGetWriteTimeout(spp2pgs.ClrStreamEx* t) => GetStream((StreamHandle*)((byte*)t + 4)).WriteTimeout;
 
-      internal static void StreamSetWriteTimeout(spp2pgs.ClrStreamEx* t, int timeoutMiliseconds) => GetStream((ao*)((byte*)t + 4)).WriteTimeout = timeoutMiliseconds;
+      internal static void StreamSetWriteTimeout(spp2pgs.ClrStreamEx* t, int timeoutMiliseconds) => GetStream((StreamHandle*)((byte*)t + 4)).WriteTimeout = timeoutMiliseconds;
 
-      internal static int StreamReadByte(spp2pgs.ClrStreamEx* t) => GetStream((ao*)((byte*)t + 4)).ReadByte();
+      internal static int StreamReadByte(spp2pgs.ClrStreamEx* t) => GetStream((StreamHandle*)((byte*)t + 4)).ReadByte();
 
-      internal static void StreamWriteByte(spp2pgs.ClrStreamEx* t, byte value) => GetStream((ao*)((byte*)t + 4)).WriteByte(value);
+      internal static void StreamWriteByte(spp2pgs.ClrStreamEx* t, byte value) => GetStream((StreamHandle*)((byte*)t + 4)).WriteByte(value);
 
-      internal static void StreamClose(spp2pgs.ClrStreamEx* t) => GetStream((ao*)((byte*)t + 4)).Close();
+      internal static void StreamClose(spp2pgs.ClrStreamEx* t) => GetStream((StreamHandle*)((byte*)t + 4)).Close();
 
       /// <summary>
       /// The native origin is cast straight to System.IO.SeekOrigin, so its numeric values must
       /// match Begin, Current and End.
       /// </summary>
-      internal static long StreamSeek(spp2pgs.ClrStreamEx* t, long offset, spp2pgs.SeekOrigin origin) => GetStream((ao*)((byte*)t + 4)).Seek(offset, (System.IO.SeekOrigin)origin);
+      internal static long StreamSeek(spp2pgs.ClrStreamEx* t, long offset, spp2pgs.SeekOrigin origin) => GetStream((StreamHandle*)((byte*)t + 4)).Seek(offset, (System.IO.SeekOrigin)origin);
 
-      internal static void StreamFlush(spp2pgs.ClrStreamEx* t) => GetStream((ao*)((byte*)t + 4)).Flush();
+      internal static void StreamFlush(spp2pgs.ClrStreamEx* t) => GetStream((StreamHandle*)((byte*)t + 4)).Flush();
 
-      internal static int AdvisorIsBlank(spp2pgs.ClrAdvisor* t, int index) => GetAdvisor((an*)((byte*)t + 4)).IsBlank(index);
+      internal static int AdvisorIsBlank(spp2pgs.ClrAdvisor* t, int index) => GetAdvisor((AdvisorHandle*)((byte*)t + 4)).IsBlank(index);
 
-      internal static int AdvisorIsIdentical(spp2pgs.ClrAdvisor* t, int index1, int index2) => GetAdvisor((an*)((byte*)t + 4)).IsIdentical(index1, index2);
+      internal static int AdvisorIsIdentical(spp2pgs.ClrAdvisor* t, int index1, int index2) => GetAdvisor((AdvisorHandle*)((byte*)t + 4)).IsIdentical(index1, index2);
 
-      internal static int AdvisorGetFirstPossibleImage(spp2pgs.ClrAdvisor* t) => GetAdvisor((an*)((byte*)t + 4)).FirstPossibleImage;
+      internal static int AdvisorGetFirstPossibleImage(spp2pgs.ClrAdvisor* t) => GetAdvisor((AdvisorHandle*)((byte*)t + 4)).FirstPossibleImage;
 
-      internal static int AdvisorGetLastPossibleImage(spp2pgs.ClrAdvisor* t) => GetAdvisor((an*)((byte*)t + 4)).LastPossibleImage;
+      internal static int AdvisorGetLastPossibleImage(spp2pgs.ClrAdvisor* t) => GetAdvisor((AdvisorHandle*)((byte*)t + 4)).LastPossibleImage;
 
-      internal static int AdvisorGetFrameIndexOffset(spp2pgs.ClrAdvisor* t) => GetAdvisor((an*)((byte*)t + 4)).FrameIndexOffset;
+      internal static int AdvisorGetFrameIndexOffset(spp2pgs.ClrAdvisor* t) => GetAdvisor((AdvisorHandle*)((byte*)t + 4)).FrameIndexOffset;
 
       /// <summary>
       /// The managed value is narrowed through int to byte, so anything above 255 wraps before it
       /// reaches native code.
       /// </summary>
-      internal static spp2pgs.BdViFormat AdvisorGetFrameFormat(spp2pgs.ClrAdvisor* t) => (spp2pgs.BdViFormat)(byte)(int)GetAdvisor((an*)((byte*)t + 4)).FrameFormat;
+      internal static spp2pgs.BdViFormat AdvisorGetFrameFormat(spp2pgs.ClrAdvisor* t) => (spp2pgs.BdViFormat)(byte)(int)GetAdvisor((AdvisorHandle*)((byte*)t + 4)).FrameFormat;
 
-      internal static spp2pgs.BdViFrameRate AdvisorGetFrameRate(spp2pgs.ClrAdvisor* t) => (spp2pgs.BdViFrameRate)(byte)(int)GetAdvisor((an*)((byte*)t + 4)).FrameRate;
+      internal static spp2pgs.BdViFrameRate AdvisorGetFrameRate(spp2pgs.ClrAdvisor* t) => (spp2pgs.BdViFrameRate)(byte)(int)GetAdvisor((AdvisorHandle*)((byte*)t + 4)).FrameRate;
 
-      internal static void ReporterSetAmount(spp2pgs.ClrReporter* t, int amount) => GetReporter((am*)((byte*)t + 4)).Amount = amount;
+      internal static void ReporterSetAmount(spp2pgs.ClrReporter* t, int amount) => GetReporter((ReporterHandle*)((byte*)t + 4)).Amount = amount;
 
-      internal static void ReporterSetProgress(spp2pgs.ClrReporter* t, int progress) => GetReporter((am*)((byte*)t + 4)).Progress = progress;
+      internal static void ReporterSetProgress(spp2pgs.ClrReporter* t, int progress) => GetReporter((ReporterHandle*)((byte*)t + 4)).Progress = progress;
 
-      internal static void ReporterTaskEnd(spp2pgs.ClrReporter* t) => GetReporter((am*)((byte*)t + 4)).OnTaskEnd();
-
-      [return: MarshalAs(UnmanagedType.U1)]
-      internal static bool ReporterIsCanceled(spp2pgs.ClrReporter* t) => GetReporter((am*)((byte*)t + 4)).IsCanceled;
-
-      internal static ulong SettingsGetMaxCachingSize(spp2pgs.ClrSettings* t) => GetSettings((al*)((byte*)t + 4)).MaxCachingSize;
-
-      internal static int SettingsGetMaxImageBlockSize(spp2pgs.ClrSettings* t) => GetSettings((al*)((byte*)t + 4)).MaxImageBlockSize;
+      internal static void ReporterTaskEnd(spp2pgs.ClrReporter* t) => GetReporter((ReporterHandle*)((byte*)t + 4)).OnTaskEnd();
 
       [return: MarshalAs(UnmanagedType.U1)]
-      internal static bool SettingsIsForcingEpochZeroStart(spp2pgs.ClrSettings* t) => GetSettings((al*)((byte*)t + 4)).IsForcingEpochZeroStart;
+      internal static bool ReporterIsCanceled(spp2pgs.ClrReporter* t) => GetReporter((ReporterHandle*)((byte*)t + 4)).IsCanceled;
+
+      internal static ulong SettingsGetMaxCachingSize(spp2pgs.ClrSettings* t) => GetSettings((SettingsHandle*)((byte*)t + 4)).MaxCachingSize;
+
+      internal static int SettingsGetMaxImageBlockSize(spp2pgs.ClrSettings* t) => GetSettings((SettingsHandle*)((byte*)t + 4)).MaxImageBlockSize;
 
       [return: MarshalAs(UnmanagedType.U1)]
-      internal static bool SettingsIsForcingTmtCompat(spp2pgs.ClrSettings* t) => GetSettings((al*)((byte*)t + 4)).IsForcingTmtCompat;
+      internal static bool SettingsIsForcingEpochZeroStart(spp2pgs.ClrSettings* t) => GetSettings((SettingsHandle*)((byte*)t + 4)).IsForcingEpochZeroStart;
+
+      [return: MarshalAs(UnmanagedType.U1)]
+      internal static bool SettingsIsForcingTmtCompat(spp2pgs.ClrSettings* t) => GetSettings((SettingsHandle*)((byte*)t + 4)).IsForcingTmtCompat;
 
       /// <summary>
       /// The first int of the storage is read as a flag or count, and mk only runs when it is
@@ -153,10 +153,10 @@ internal unsafe partial class Module1
       /// another type throws InvalidCastException.
       /// </summary>
       [SecuritySafeCritical]
-      internal static Spp2PgsNet.IS2PLogger GetLogger(ak* t) => (Spp2PgsNet.IS2PLogger)((GCHandle)new IntPtr(*((int*)t))).Target;
+      internal static Spp2PgsNet.IS2PLogger GetLogger(LoggerHandle* t) => (Spp2PgsNet.IS2PLogger)((GCHandle)new IntPtr(*((int*)t))).Target;
 
       [SecurityCritical, DebuggerStepThrough]
-      internal static void FreeLogger(ak* t)
+      internal static void FreeLogger(LoggerHandle* t)
       {
           int value = *((int*)t);
           IntPtr target = new IntPtr(value);
@@ -168,10 +168,10 @@ internal unsafe partial class Module1
       }
 
       [SecuritySafeCritical]
-      internal static Spp2PgsNet.IS2PSettings GetSettings(al* t) => (Spp2PgsNet.IS2PSettings)((GCHandle)new IntPtr(*((int*)t))).Target;
+      internal static Spp2PgsNet.IS2PSettings GetSettings(SettingsHandle* t) => (Spp2PgsNet.IS2PSettings)((GCHandle)new IntPtr(*((int*)t))).Target;
 
       [SecurityCritical, DebuggerStepThrough]
-      internal static void FreeSettings(al* t)
+      internal static void FreeSettings(SettingsHandle* t)
       {
           int value = *((int*)t);
           IntPtr target = new IntPtr(value);
@@ -181,10 +181,10 @@ internal unsafe partial class Module1
       }
 
       [SecuritySafeCritical]
-      internal static Spp2PgsNet.IProgressReporter GetReporter(am* t) => (Spp2PgsNet.IProgressReporter)((GCHandle)new IntPtr(*((int*)t))).Target;
+      internal static Spp2PgsNet.IProgressReporter GetReporter(ReporterHandle* t) => (Spp2PgsNet.IProgressReporter)((GCHandle)new IntPtr(*((int*)t))).Target;
 
       [SecurityCritical, DebuggerStepThrough]
-      internal static void FreeReporter(am* t)
+      internal static void FreeReporter(ReporterHandle* t)
       {
           int value = *((int*)t);
           IntPtr target = new IntPtr(value);
@@ -194,10 +194,10 @@ internal unsafe partial class Module1
       }
 
       [SecuritySafeCritical]
-      internal static Spp2PgsNet.IFrameStreamAdvisor GetAdvisor(an* t) => (Spp2PgsNet.IFrameStreamAdvisor)((GCHandle)new IntPtr(*((int*)t))).Target;
+      internal static Spp2PgsNet.IFrameStreamAdvisor GetAdvisor(AdvisorHandle* t) => (Spp2PgsNet.IFrameStreamAdvisor)((GCHandle)new IntPtr(*((int*)t))).Target;
 
       [SecurityCritical, DebuggerStepThrough]
-      internal static void FreeAdvisor(an* t)
+      internal static void FreeAdvisor(AdvisorHandle* t)
       {
           int value = *((int*)t);
           IntPtr target = new IntPtr(value);
@@ -207,10 +207,10 @@ internal unsafe partial class Module1
       }
 
       [SecuritySafeCritical]
-      internal static Stream GetStream(ao* t) => (Stream)((GCHandle)new IntPtr(*((int*)t))).Target;
+      internal static Stream GetStream(StreamHandle* t) => (Stream)((GCHandle)new IntPtr(*((int*)t))).Target;
 
       [SecurityCritical, DebuggerStepThrough]
-      internal static void FreeStream(ao* t)
+      internal static void FreeStream(StreamHandle* t)
       {
           int value = *((int*)t);
           IntPtr target = new IntPtr(value);

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 /// The GCHandle slot of an IS2PLogger: the handle's 32-bit value.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct ak
+internal struct LoggerHandle
 {
 }
 
@@ -12,7 +12,7 @@ internal struct ak
 /// The GCHandle slot of an IS2PSettings.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct al
+internal struct SettingsHandle
 {
 }
 
@@ -20,7 +20,7 @@ internal struct al
 /// The GCHandle slot of an IProgressReporter.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct am
+internal struct ReporterHandle
 {
 }
 
@@ -28,7 +28,7 @@ internal struct am
 /// The GCHandle slot of an IFrameStreamAdvisor.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct an
+internal struct AdvisorHandle
 {
 }
 
@@ -36,7 +36,7 @@ internal struct an
 /// The GCHandle slot of a Stream.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct ao
+internal struct StreamHandle
 {
 }
 
