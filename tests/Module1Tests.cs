@@ -87,9 +87,9 @@ namespace Tests
         [Fact]
         public void EncodersAreReleasedAndStorageIsTidied()
         {
-            var pgs = default(std.af);
-            var s2p = default(std.ah);
-            var none = default(std.af);
+            var pgs = default(std.PgsEncoderPtr);
+            var s2p = default(std.S2PEncoderPtr);
+            var none = default(std.PgsEncoderPtr);
             *(spp2pgs.PgsEncoder**)&pgs = (spp2pgs.PgsEncoder*)Marshal.AllocHGlobal(sizeof(spp2pgs.PgsEncoder));
             *(spp2pgs.S2PEncoder**)&s2p = (spp2pgs.S2PEncoder*)Marshal.AllocHGlobal(sizeof(spp2pgs.S2PEncoder));
             Module1.DeletePgsEncoder(&pgs);
@@ -98,7 +98,7 @@ namespace Tests
             // crash on it.
             Module1.DeletePgsEncoder(&none);
 
-            var storage = default(std.z);
+            var storage = default(std.Storage);
             *(int*)&storage = 5;
             Module1.TidyStorage(&storage);
             Assert.Equal(0, *(int*)&storage);

@@ -78,9 +78,9 @@ namespace Example
             Marshal.FreeHGlobal((IntPtr)advisor);
             Console.WriteLine("handles freed");
 
-            var pgsEncoder = default(std.af);
-            var s2pEncoder = default(std.ah);
-            var noEncoder = default(std.af);
+            var pgsEncoder = default(std.PgsEncoderPtr);
+            var s2pEncoder = default(std.S2PEncoderPtr);
+            var noEncoder = default(std.PgsEncoderPtr);
             *(spp2pgs.PgsEncoder**)&pgsEncoder = Block<spp2pgs.PgsEncoder>();
             *(spp2pgs.S2PEncoder**)&s2pEncoder = Block<spp2pgs.S2PEncoder>();
             Module1.DeletePgsEncoder(&pgsEncoder);
@@ -88,7 +88,7 @@ namespace Example
             Module1.DeletePgsEncoder(&noEncoder);
             Console.WriteLine("encoders released");
 
-            var storage = default(std.z);
+            var storage = default(std.Storage);
             *(int*)&storage = 1;
             Module1.TidyStorage(&storage);
             Console.WriteLine("storage tidied: {0}", *(int*)&storage);

@@ -9,7 +9,7 @@ internal unsafe partial class Module1
       /// Tidies the storage that TidyStorage hands on and leaves it empty, its first int zero, so a
       /// later TidyStorage finds nothing to tidy.
       /// </summary>
-      internal static void mk(std.ap* t, int value) => *((int*)t) = 0;
+      internal static void ClearStorage(std.StorageBase* t, int value) => *((int*)t) = 0;
 
       /// <summary>
       /// Each AllocX stores a new GCHandle to the object in its slot as the int that GetX and FreeX

@@ -112,19 +112,19 @@ internal unsafe partial class Module1
       internal static bool SettingsIsForcingTmtCompat(spp2pgs.ClrSettings* t) => GetSettings((SettingsHandle*)((byte*)t + 4)).IsForcingTmtCompat;
 
       /// <summary>
-      /// The first int of the storage is read as a flag or count, and mk only runs when it is
-      /// nonzero. A zero value means there is nothing to tidy.
+      /// The first int of the storage is read as a flag or count, and ClearStorage only runs when
+      /// it is nonzero. A zero value means there is nothing to tidy.
       /// </summary>
-      internal static void TidyStorage(std.z* t)
+      internal static void TidyStorage(std.Storage* t)
       {
           int value = *((int*)t);
           if (value != 0)
           {
-              mk((std.ap*)t, value);
+              ClearStorage((std.StorageBase*)t, value);
           }
       }
 
-      internal static void DeletePgsEncoder(std.af* t)
+      internal static void DeletePgsEncoder(std.PgsEncoderPtr* t)
       {
           // A null slot means no encoder was created, so nothing is freed.
           spp2pgs.PgsEncoder* value = *((spp2pgs.PgsEncoder**)t);
@@ -137,7 +137,7 @@ internal unsafe partial class Module1
           }
       }
 
-      internal static void DeleteS2PEncoder(std.ah* t)
+      internal static void DeleteS2PEncoder(std.S2PEncoderPtr* t)
       {
           spp2pgs.S2PEncoder* value = *((spp2pgs.S2PEncoder**)t);
           if (value != null)

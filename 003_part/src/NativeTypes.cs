@@ -109,15 +109,15 @@ namespace std
     /// A storage whose first int tells whether there is anything to tidy.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct z
+    internal struct Storage
     {
     }
 
     /// <summary>
-    /// The same storage as z, as mk takes it.
+    /// The same storage as Storage, as ClearStorage takes it.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct ap
+    internal struct StorageBase
     {
     }
 
@@ -125,7 +125,7 @@ namespace std
     /// A slot holding a PgsEncoder*, null when no encoder was created.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 8)]
-    internal struct af
+    internal struct PgsEncoderPtr
     {
     }
 
@@ -133,7 +133,7 @@ namespace std
     /// A slot holding an S2PEncoder*, null when no encoder was created.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 8)]
-    internal struct ah
+    internal struct S2PEncoderPtr
     {
     }
 }
