@@ -20,12 +20,12 @@ internal unsafe partial class Module1
       [DllImport("libc", EntryPoint = "free")]
       [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
       [SuppressUnmanagedCodeSecurity]
-      internal static extern void delete(void* p0, uint p1);
+      internal static extern void delete(void* block, uint size);
 
       [DllImport("spp2pgs")]
       [MethodImpl(MethodImplOptions.Unmanaged|MethodImplOptions.PreserveSig)]
       [SuppressUnmanagedCodeSecurity]
-      internal static extern void DestroyPgsEncoder(spp2pgs.PgsEncoder* p0);
+      internal static extern void DestroyPgsEncoder(spp2pgs.PgsEncoder* encoder);
 
       /// <summary>
       /// Each wrapper keeps its GCHandle as a 32-bit value 4 bytes into the native object, so all
