@@ -2,14 +2,8 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Security;
 using System.Runtime.InteropServices;
-using System.Security.Permissions;
-using System.Runtime.ConstrainedExecution;
 using System.IO;
-using System.Runtime.Versioning;
-using System.Runtime.InteropServices.ComTypes;
 using System.Diagnostics;
-using System.Security.Principal;
-using System.Runtime;
 
 internal unsafe partial class Module1
 {
