@@ -79,12 +79,12 @@ internal unsafe partial class Module1
       internal static int AdvisorGetFrameIndexOffset(spp2pgs.ClrAdvisor* t) => GetAdvisor((AdvisorHandle*)((byte*)t + 4)).FrameIndexOffset;
 
       /// <summary>
-      /// The managed value is narrowed through int to byte, so anything above 255 wraps before it
+      /// The managed int value is narrowed to byte, so anything above 255 wraps before it
       /// reaches native code.
       /// </summary>
-      internal static spp2pgs.BdViFormat AdvisorGetFrameFormat(spp2pgs.ClrAdvisor* t) => (spp2pgs.BdViFormat)(byte)(int)GetAdvisor((AdvisorHandle*)((byte*)t + 4)).FrameFormat;
+      internal static spp2pgs.BdViFormat AdvisorGetFrameFormat(spp2pgs.ClrAdvisor* t) => (spp2pgs.BdViFormat)(byte)GetAdvisor((AdvisorHandle*)((byte*)t + 4)).FrameFormat;
 
-      internal static spp2pgs.BdViFrameRate AdvisorGetFrameRate(spp2pgs.ClrAdvisor* t) => (spp2pgs.BdViFrameRate)(byte)(int)GetAdvisor((AdvisorHandle*)((byte*)t + 4)).FrameRate;
+      internal static spp2pgs.BdViFrameRate AdvisorGetFrameRate(spp2pgs.ClrAdvisor* t) => (spp2pgs.BdViFrameRate)(byte)GetAdvisor((AdvisorHandle*)((byte*)t + 4)).FrameRate;
 
       internal static void ReporterSetAmount(spp2pgs.ClrReporter* t, int amount) => GetReporter((ReporterHandle*)((byte*)t + 4)).Amount = amount;
 
