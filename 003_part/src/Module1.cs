@@ -152,12 +152,9 @@ internal unsafe partial class Module1
       [SecurityCritical, DebuggerStepThrough]
       internal static void FreeLogger(LoggerHandle* t)
       {
-          int value = *((int*)t);
-          IntPtr target = new IntPtr(value);
-          GCHandle handle = (GCHandle)target;
           // The slot is zeroed after Free, so a later Get or Free on it throws instead of reaching
           // a handle that may have been reused.
-          handle.Free();
+          ((GCHandle)new IntPtr(*((int*)t))).Free();
           *((int*)t) = 0;
       }
 
@@ -167,10 +164,7 @@ internal unsafe partial class Module1
       [SecurityCritical, DebuggerStepThrough]
       internal static void FreeSettings(SettingsHandle* t)
       {
-          int value = *((int*)t);
-          IntPtr target = new IntPtr(value);
-          GCHandle handle = (GCHandle)target;
-          handle.Free();
+          ((GCHandle)new IntPtr(*((int*)t))).Free();
           *((int*)t) = 0;
       }
 
@@ -180,10 +174,7 @@ internal unsafe partial class Module1
       [SecurityCritical, DebuggerStepThrough]
       internal static void FreeReporter(ReporterHandle* t)
       {
-          int value = *((int*)t);
-          IntPtr target = new IntPtr(value);
-          GCHandle handle = (GCHandle)target;
-          handle.Free();
+          ((GCHandle)new IntPtr(*((int*)t))).Free();
           *((int*)t) = 0;
       }
 
@@ -193,10 +184,7 @@ internal unsafe partial class Module1
       [SecurityCritical, DebuggerStepThrough]
       internal static void FreeAdvisor(AdvisorHandle* t)
       {
-          int value = *((int*)t);
-          IntPtr target = new IntPtr(value);
-          GCHandle handle = (GCHandle)target;
-          handle.Free();
+          ((GCHandle)new IntPtr(*((int*)t))).Free();
           *((int*)t) = 0;
       }
 
@@ -206,10 +194,7 @@ internal unsafe partial class Module1
       [SecurityCritical, DebuggerStepThrough]
       internal static void FreeStream(StreamHandle* t)
       {
-          int value = *((int*)t);
-          IntPtr target = new IntPtr(value);
-          GCHandle handle = (GCHandle)target;
-          handle.Free();
+          ((GCHandle)new IntPtr(*((int*)t))).Free();
           *((int*)t) = 0;
       }
 }
